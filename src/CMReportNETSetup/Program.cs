@@ -1,10 +1,16 @@
 using System;
+using System.Configuration;
+using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using CMReportNET.Deployment;
 
 namespace CMReportNETSetup
 {
@@ -187,6 +193,138 @@ namespace CMReportNETSetup
             // When ShowPercent is false only the size text is shown, which suits steps whose
             // percent is not meaningful.
             percentLabel.Text = p.ShowPercent ? string.Format("%{0}  •  {1}", value, p.SizeText) : p.SizeText;
+        }
+    }
+
+    public static class Program
+    {
+        // The executable recorded by the install's activate step; LaunchInstalled starts it.
+        static string installedExe;
+
+        [STAThread]
+        public static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new SetupForm());
+        }
+
+        public sealed class LatestInfo
+        {
+            public string Version = "";
+            public long PackageSizeBytes;
+            public string PackageUrl = "";
+        }
+
+        public sealed class InstallProgress
+        {
+            public string VersionText = "";
+            public string Message = "";
+            public int Percent;
+            public string SizeText = "";
+            public bool ShowPercent;
+        }
+
+        /// <summary>
+        /// Reads the newest release from the ReleaseUrl setting. A failed request or an answer
+        /// without version or package address throws; the form falls back to its own texts.
+        /// </summary>
+        public static async Task<LatestInfo> GetLatestInfoAsync()
+        {
+            using (var client = new HttpClient())
+            {
+                string json = await client.GetStringAsync(ConfigurationManager.AppSettings["ReleaseUrl"]);
+                LatestInfo info = new JavaScriptSerializer().Deserialize<LatestInfo>(json);
+                if (info == null || string.IsNullOrEmpty(info.Version) || string.IsNullOrEmpty(info.PackageUrl))
+                    throw new InvalidDataException("Sürüm bilgisi okunamadı.");
+                return info;
+            }
+        }
+
+        /// <summary>Readable size in Turkish notation, e.g. 13002342 becomes "12,4 MB".</summary>
+        public static string FormatBytes(long bytes)
+        {
+            string[] units = { "B", "KB", "MB", "GB" };
+            double value = bytes;
+            int unit = 0;
+            while (value >= 1024 && unit < units.Length - 1) { value /= 1024; unit++; }
+            return value.ToString(unit == 0 ? "0" : "0.0", CultureInfo.GetCultureInfo("tr-TR")) + " " + units[unit];
+        }
+
+        public static async Task InstallAsync(IProgress<InstallProgress> progress)
+        {
+            LatestInfo info = await GetLatestInfoAsync();
+            string version = info.Version.TrimStart('v');
+            string versionText = "Kurulacak sürüm: " + version;
+            string package = Path.GetTempFileName();
+            try
+            {
+                long total;
+                using (var client = new HttpClient())
+                using (var response = await client.GetAsync(info.PackageUrl, HttpCompletionOption.ResponseHeadersRead))
+                {
+                    response.EnsureSuccessStatusCode();
+                    total = response.Content.Headers.ContentLength ?? info.PackageSizeBytes;
+                    using (var source = await response.Content.ReadAsStreamAsync())
+                    using (var target = File.Create(package))
+                    {
+                        byte[] buffer = new byte[81920];
+                        long done = 0;
+                        int read;
+                        while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
+                        {
+                            await target.WriteAsync(buffer, 0, read);
+                            done += read;
+                            progress.Report(new InstallProgress { VersionText = versionText, Message = "Kurulum paketi indiriliyor...",
+                                Percent = total > 0 ? (int)(done * 100 / total) : 0, SizeText = FormatBytes(done) + " / " + FormatBytes(total), ShowPercent = true });
+                        }
+                    }
+                }
+                // The steps below block on files, processes and services, so they run off the UI thread.
+                await Task.Run(() =>
+                {
+                    Action<string> step = message => progress.Report(new InstallProgress { VersionText = versionText, Message = message,
+                        Percent = 100, SizeText = FormatBytes(total), ShowPercent = false });
+                    step("CMReportNET klasörü hazırlanıyor...");
+                    string home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CMReportNET");
+                    Directory.CreateDirectory(home);
+                    step("Açık CMReportNET pencereleri kapatılıyor...");
+                    SetupProfileReset.CloseOwnedApplications(home);
+                    string versionFolder = Path.Combine(home, "Versions", version);
+                    InstalledServiceUpdate.AssertCanReplace(versionFolder);
+                    var reset = new SetupProfileReset(home);
+                    try
+                    {
+                        step("Yerel ayarlar yedekleniyor...");
+                        reset.Reset();
+                        step("CMReportNET dosyaları kuruluyor...");
+                        string exe = Path.Combine(versionFolder, "CMReportNET.exe");
+                        InstalledServiceUpdate.Apply(home, exe, false, () => Extract(package, versionFolder), () => installedExe = exe);
+                    }
+                    catch
+                    {
+                        // The user's settings come back before the form shows the error.
+                        reset.Restore();
+                        throw;
+                    }
+                });
+            }
+            finally
+            {
+                File.Delete(package);
+            }
+        }
+
+        /// <summary>Replaces the version folder with the package's files.</summary>
+        static void Extract(string package, string versionFolder)
+        {
+            if (Directory.Exists(versionFolder)) Directory.Delete(versionFolder, true);
+            ZipFile.ExtractToDirectory(package, versionFolder);
+        }
+
+        public static void LaunchInstalled()
+        {
+            Process.Start(new ProcessStartInfo(installedExe) { WorkingDirectory = Path.GetDirectoryName(installedExe), UseShellExecute = false })?.Dispose();
         }
     }
 }
