@@ -91,7 +91,7 @@ namespace CMReportNETSetup.Tests
         public void MainShowsTheServedReleaseAndVazgecClosesTheWindow()
         {
             Release("CMReportNET.exe");
-            var main = new Thread(() => Program.Main());
+            var main = new Thread(() => Program.Main()) { IsBackground = true };
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             Form form = null;
