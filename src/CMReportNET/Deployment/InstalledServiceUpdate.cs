@@ -93,7 +93,7 @@ namespace CMReportNET.Deployment
                 throw new InvalidOperationException("Servis hedefi bu CMReportNET kurulumuna ait değil.");
 
             var owned = new[] { MobileName, NotificationName }.Select(control.Read)
-                .Where(s => s != null && Owns(home, s)).Cast<Snapshot>().ToArray();
+                .Where(s => s != null && Owns(home, s)).ToArray();
             var stopped = new List<Snapshot>();
             try
             {
@@ -141,7 +141,7 @@ namespace CMReportNET.Deployment
                 }
                 // Restores in reverse stop order. Each service gets the old image path and its
                 // prior running or paused state back.
-                foreach (var s in stopped.AsEnumerable<Snapshot>().Reverse())
+                foreach (var s in stopped.AsEnumerable().Reverse())
                 {
                     try
                     {
@@ -171,7 +171,7 @@ namespace CMReportNET.Deployment
         {
             var control = new WindowsControl();
             var owned = new[] { MobileName, NotificationName }.Select(control.Read)
-                .Where(s => s != null && Owns(home, s)).Cast<Snapshot>().ToArray();
+                .Where(s => s != null && Owns(home, s)).ToArray();
             // Re-applies only when an owned service still points at another executable. No files
             // are installed or activated.
             if (owned.Any(s => !string.Equals(Executable(s.ImagePath, s.Name), Path.GetFullPath(targetExe), StringComparison.OrdinalIgnoreCase)))
@@ -214,7 +214,7 @@ namespace CMReportNET.Deployment
         public static void RemoveOwned(IControl control, IRemoval removal, string home)
         {
             var owned = new[] { MobileName, NotificationName }.Select(control.Read)
-                .Where(s => s != null && Owns(home, s)).Cast<Snapshot>().ToArray();
+                .Where(s => s != null && Owns(home, s)).ToArray();
             foreach (var s in owned)
             {
                 var current = control.Read(s.Name);
