@@ -43,10 +43,10 @@ namespace CMReportNET.Deployment
 
         public static string Executable(string image, string name)
         {
-            string switch_ = name == MobileName ? "--mobile-service" : "--notification-service";
+            string serviceSwitch = name == MobileName ? "--mobile-service" : "--notification-service";
             // Accepts only a quoted executable followed by exactly this service's switch. Unquoted
             // paths and extra arguments return null, so such a service is never treated as owned.
-            var m = Regex.Match(image.Trim(), "^\"(?<exe>[^\"]+)\"\\s+" + switch_ + "$", RegexOptions.IgnoreCase);
+            var m = Regex.Match(image.Trim(), "^\"(?<exe>[^\"]+)\"\\s+" + serviceSwitch + "$", RegexOptions.IgnoreCase);
             if (!m.Success) return null;
             // Environment variables are expanded before normalising, so an image such as
             // "%ProgramFiles%\..." compares equal to the same absolute path.
@@ -55,12 +55,12 @@ namespace CMReportNET.Deployment
 
         public static bool Owns(string home, Snapshot snapshot)
         {
-            string e = Executable(snapshot.ImagePath, snapshot.Name);
+            string executable = Executable(snapshot.ImagePath, snapshot.Name);
             string fullHome = Path.GetFullPath(home).TrimEnd(Path.DirectorySeparatorChar);
             // Adds the separator so a sibling such as "...\CMReportNET2\CMReportNET.exe" does not
             // match home "...\CMReportNET".
-            return e != null && e.StartsWith(fullHome + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-                && Path.GetFileName(e).Equals("CMReportNET.exe", StringComparison.OrdinalIgnoreCase);
+            return executable != null && executable.StartsWith(fullHome + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+                && Path.GetFileName(executable).Equals("CMReportNET.exe", StringComparison.OrdinalIgnoreCase);
         }
 
         public static void Apply(string home, string targetExe, bool mobileEnabled, Action installFiles, Action activate,
