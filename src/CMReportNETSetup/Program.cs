@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
-using System.ServiceProcess;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -52,11 +51,11 @@ namespace CMReportNETSetup
 
             Label title = new Label { AutoSize = true, Location = new Point(112, 25), Text = "CMReportNET", Font = new Font("Segoe UI", 22F, FontStyle.Bold), ForeColor = Color.FromArgb(35, 46, 62) };
             header.Controls.Add(title);
-            Label sub = new Label { AutoSize = true, Location = new Point(115, 66), Text = "Örnek Bilişim • Hızlı ve güvenli kurulum", Font = new Font("Segoe UI", 10.5F), ForeColor = Color.FromArgb(92, 103, 118) };
-            header.Controls.Add(sub);
+            Label subtitle = new Label { AutoSize = true, Location = new Point(115, 66), Text = "Örnek Bilişim • Hızlı ve güvenli kurulum", Font = new Font("Segoe UI", 10.5F), ForeColor = Color.FromArgb(92, 103, 118) };
+            header.Controls.Add(subtitle);
 
-            Label title2 = new Label { AutoSize = true, Location = new Point(34, 142), Text = "CMReportNET bilgisayarınıza kurulacak", Font = new Font("Segoe UI", 14F, FontStyle.Bold), ForeColor = Color.FromArgb(35, 46, 62) };
-            Controls.Add(title2);
+            Label heading = new Label { AutoSize = true, Location = new Point(34, 142), Text = "CMReportNET bilgisayarınıza kurulacak", Font = new Font("Segoe UI", 14F, FontStyle.Bold), ForeColor = Color.FromArgb(35, 46, 62) };
+            Controls.Add(heading);
 
             versionLabel.AutoSize = true;
             versionLabel.Location = new Point(35, 184);
