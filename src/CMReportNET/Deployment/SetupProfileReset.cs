@@ -109,10 +109,9 @@ namespace CMReportNET.Deployment
             created.Clear();
             foreach (string name in moved.AsEnumerable().Reverse())
             {
-                string target = Path.Combine(home, name);
                 // Moves back in reverse order. The backup folder itself, including OKU.txt, is
                 // left in place.
-                Move(Path.Combine(backup, name), target);
+                Move(Path.Combine(backup, name), Path.Combine(home, name));
             }
             moved.Clear();
         }
